@@ -32,11 +32,12 @@ public abstract class PluginTest
 
     protected static string Steam(int n) => (76561198000000000 + n).ToString();
 
-    /// <summary>The game's objects of a hosted run, then the room made through the game's hosting path.</summary>
+    /// <summary>The game's managers, kept across loads as in the game, then the room made through the game's hosting path.</summary>
     protected static GameObject Host(string name = "Night run", bool privateLobby = false)
     {
         var game = new GameObject("Game", typeof(PhotonView), typeof(GameManager), typeof(SteamLobbyManager), typeof(NetworkConnect),
             typeof(NetworkManager), typeof(RunManager), typeof(StatsManager), typeof(PunManager), typeof(AssetManager), typeof(GameDirector));
+        UnityEngine.Object.DontDestroyOnLoad(game);
         game.GetComponent<NetworkConnect>().RoomName = name;
         SteamLobbyManager.instance.privateLobby = privateLobby;
         SteamLobbyManager.instance.HostLobby();
@@ -63,6 +64,18 @@ public abstract class PluginTest
         avatar.steamID = Steam(steam);
         return avatar;
     }
+
+    /// <summary>A level of the given kind with its directors and a truck, not generated yet.</summary>
+    protected static LevelGenerator Level(RunManager.LevelType type = RunManager.LevelType.Level)
+    {
+        if (RunManager.instance) RunManager.instance.levelCurrent = type;
+        new GameObject("Truck", typeof(TruckSafetySpawnPoint)).transform.position = new Vector3(10, 0, 5);
+        return new GameObject("Level", typeof(PhotonView), typeof(LevelGenerator), typeof(ValuableDirector), typeof(RoundDirector))
+            .GetComponent<LevelGenerator>();
+    }
+
+    /// <summary>Frames enough for the host's generation to run through GenerateDone.</summary>
+    protected static void Generate() => Engine.Run(.3f);
 
     protected static Server.Rpc[] SentTo(Player p) => Server.Rpcs.Where(r => r.To == p).ToArray();
 }
