@@ -254,10 +254,15 @@ namespace Photon.Pun
         {
             foreach (var t in targets.ToArray()) if (t) callback(t);
         }
-        /// <summary>Keeps the prefab under an inactive holder, so it stays out of the running world.</summary>
+        /// <summary>Keeps the prefab under an inactive holder kept across loads, out of the running world.</summary>
         public static void Register(GameObject prefab)
         {
-            if (!shelf) { shelf = new GameObject("Prefabs"); shelf.SetActive(false); }
+            if (!shelf)
+            {
+                shelf = new GameObject("Prefabs");
+                shelf.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(shelf);
+            }
             prefab.transform.SetParent(shelf.transform, false);
             prefabs[prefab.name] = prefab;
         }
