@@ -144,23 +144,33 @@ public class SessionTests : PluginTest
     [Fact]
     public void BanIsSavedEnforcedOnRejoinAndLifted()
     {
-        Host();
+        var game = Host();
         var guest = Server.Join("Bad, Name:x", Steam(2));
         Session.Remove(guest, ban: true);
         var entry = Steam(2) + ":" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Bad, Name:x"));
         Assert.Equal(entry, Plugin.BanData.Value);
         Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(guest.ActorNumber));
-        Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(Server.Join("Back", Steam(2)).ActorNumber));
+        bool InRoom(Player p) => PhotonNetwork.CurrentRoom.GetPlayer(p.ActorNumber) == p;
+
+        UnityEngine.Object.Destroy(NetworkManager.instance);
+        var back = Server.Join("Back", Steam(2));
+        Engine.Run(.3f);
+        Assert.True(InRoom(back));
+        game.AddComponent<NetworkManager>();
+        Engine.Run(.3f);
+        Assert.False(InRoom(back));
 
         Load();
-        Host();
+        game = Host();
         Assert.Equal("Bad, Name:x", Session.Bans()[Steam(2)]);
+        UnityEngine.Object.Destroy(NetworkManager.instance);
+        back = Server.Join("Back", Steam(2));
         Session.Unban(Steam(2));
         Assert.Empty(Session.Bans());
         Assert.Contains("Bans = ", File.ReadAllLines(Path.Combine(ConfigFolder, Plugin.Id + ".cfg")));
-        var back = Server.Join("Back", Steam(2));
-        Engine.Step();
-        Assert.Same(back, PhotonNetwork.CurrentRoom.GetPlayer(back.ActorNumber));
+        game.AddComponent<NetworkManager>();
+        Engine.Run(.3f);
+        Assert.True(InRoom(back));
     }
 
     [Fact]
