@@ -44,8 +44,10 @@ public class HudTests : PluginTest
         var guest = Remote(2);
         Assert.Equal("Guest 2 Joining\nPLAYER COUNT: <color=#FFA329>2</color>/10" + Online, Label.text);
         var avatar = Avatar(guest, 2);
-        Server.Receive(avatar.photonView, "LoadingLevelAnimationCompletedRPC", PhotonNetwork.LocalPlayer);
-        Assert.StartsWith("Guest 2 Joining\n", Label.text);
+        var other = Remote(3);
+        Server.Receive(avatar.photonView, "LoadingLevelAnimationCompletedRPC", other);
+        Assert.StartsWith("Guest 2 Joining\nGuest 3 Joining\n", Label.text);
+        Server.Leave(other);
         Server.Receive(avatar.photonView, "LoadingLevelAnimationCompletedRPC", guest);
         Assert.StartsWith("Guest 2 Joined\nPLAYER COUNT:", Label.text);
         Engine.Run(4.5f);
