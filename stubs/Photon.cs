@@ -34,8 +34,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new() { Reliability = true };
+        public static readonly SendOptions SendReliable;
     }
 }
 
@@ -60,7 +59,7 @@ namespace Photon.Realtime
     public class RoomOptions
     {
         public int MaxPlayers;
-        public bool IsVisible = true, IsOpen = true;
+        public bool IsVisible = true;
         public Hashtable CustomRoomProperties;
         public string[] CustomRoomPropertiesForLobby;
     }
@@ -116,7 +115,6 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public Player Sender;
-        public PhotonView photonView;
     }
 
     public class PhotonView : MonoBehaviour
@@ -179,7 +177,7 @@ namespace Photon.Pun
             options ??= new RoomOptions();
             var room = new Room
             {
-                Name = roomName, MaxPlayers = options.MaxPlayers, IsOpen = options.IsOpen, IsVisible = options.IsVisible,
+                Name = roomName, MaxPlayers = options.MaxPlayers, IsVisible = options.IsVisible,
                 PropertiesListedInLobby = options.CustomRoomPropertiesForLobby ?? new string[0]
             };
             if (options.CustomRoomProperties != null) room.CustomProperties.Merge(options.CustomRoomProperties);
@@ -299,7 +297,7 @@ namespace Photon.Pun
             {
                 var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (m == null) continue;
-                var info = new PhotonMessageInfo { Sender = sender, photonView = view };
+                var info = new PhotonMessageInfo { Sender = sender };
                 m.Invoke(c, m.GetParameters().Length > args.Length ? args.Append(info).ToArray() : args);
             }
         }
