@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace UnityEngine
@@ -28,10 +29,12 @@ namespace UnityEngine
 
     public static partial class Engine
     {
-        /// <summary>A click runs the button's event when it is interactable, enabled and active.</summary>
+        /// <summary>A click selects the button and runs its event when it is interactable, enabled and active.</summary>
         public static void Click(Button button)
         {
-            if (button && button.interactable && button.isActiveAndEnabled) button.onClick.Invoke();
+            if (!button || !button.interactable || !button.isActiveAndEnabled) return;
+            if (EventSystem.current) EventSystem.current.SetSelectedGameObject(button.gameObject);
+            button.onClick.Invoke();
         }
         /// <summary>Adds a call kept with the event, as the editor does, by the target method's name.</summary>
         public static void AddPersistentListener(UnityEvent e, Object target, string method) => e.persistent.Add((target, method));
