@@ -1,6 +1,7 @@
 // Stand-in for BepInEx, the loader of the plug-in: the plug-in attribute and base class, its logger
-// and its config file (read on load, written on bind and save). Chainloader is the loader's own
-// part: a manager object kept across loads, with the plug-in component added to it.
+// and its config file (read on load, written on bind, on save and whenever a value is set, as the
+// loader does by default). Chainloader is the loader's own part: a manager object kept across
+// loads, with the plug-in component added to it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -110,7 +111,11 @@ namespace BepInEx.Configuration
         public T Value
         {
             get => value;
-            set => this.value = Description?.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
+            set
+            {
+                this.value = Description?.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
+                ConfigFile.Save();
+            }
         }
         public override string GetSerializedValue() => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Dorvoto.MultiplayerPlus;
@@ -69,6 +70,10 @@ public class AdminTests : PluginTest
         Click("ADMIN");
         Assert.Equal(new[] { "GIVE COSMETICS", "SPAWN", "PLAYERS STATUS", "PLAYERS", "BAN LIST", "BACK TO PAUSE MENU" }, Rows());
         Assert.Equal("GIVE COSMETICS", EventSystem.current.currentSelectedGameObject.name);
+        Click("GIVE COSMETICS");
+        Click("ON");
+        Assert.Contains("Guarantee four boxes = true", File.ReadAllLines(Path.Combine(ConfigFolder, Plugin.Id + ".cfg")));
+        Click("BACK");
         Click("PLAYERS");
         Click("Player 2");
         Click("HEAL");
@@ -84,6 +89,9 @@ public class AdminTests : PluginTest
 
         PhotonNetwork.SetMasterClient(guest);
         Assert.Null(PauseMenu().GetComponent<AdminScreen>());
+
+        Load();
+        Assert.True(Plugin.AllBoxes.Value);
     }
 
     [Fact]
