@@ -106,7 +106,9 @@ namespace BepInEx.Configuration
         T value;
         internal ConfigEntry(ConfigFile file, string section, string key, T value, ConfigDescription description)
         {
-            ConfigFile = file; Section = section; Key = key; Description = description; Value = value;
+            ConfigFile = file; Section = section; Key = key; Description = description;
+            file.entries.Add(this);
+            Value = value;
         }
         public T Value
         {
@@ -123,7 +125,7 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly Dictionary<string, string> stored = new();
-        readonly List<ConfigEntryBase> entries = new();
+        internal readonly List<ConfigEntryBase> entries = new();
         public string ConfigFilePath { get; }
 
         /// <summary>Reads the "[Section]" and "Key = value" lines the file holds.</summary>
@@ -139,15 +141,12 @@ namespace BepInEx.Configuration
         }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
-        /// <summary>Takes the value the file holds, else the default, and writes the file.</summary>
+        /// <summary>Takes the value the file holds, else the default; setting it writes the file.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var value = stored.TryGetValue(section + "\n" + key, out var text)
                 ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
-            var entry = new ConfigEntry<T>(this, section, key, value, configDescription);
-            entries.Add(entry);
-            Save();
-            return entry;
+            return new ConfigEntry<T>(this, section, key, value, configDescription);
         }
         public void Save()
         {
