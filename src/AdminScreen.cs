@@ -209,15 +209,15 @@ namespace Dorvoto.MultiplayerPlus {
             // user ID. Callers then fall back to a list page.
             return p != null && p.UserId == targetId ? p : null;
         }
-        void Go(Page p) { page = p; lastButton = null; Draw(); }
+        void Go(Page p) { page = p; lastButton = null; if (EventSystem.current) EventSystem.current.SetSelectedGameObject(null); Draw(); }
         GameObject Row(string s, Action callback, bool enabled = true, string id = null) {
             // List pages use 38-unit rows so more players fit above the pinned BACK row. Every row
             // adds 6 units of spacing.
             float height = page == Page.Players || page == Page.Cosmetics || page == Page.Status ? 38 : 48;
             var button = ButtonAt(s, height, callback, enabled, id);
-            // Reselects the row whose title matches the remembered name. If nothing is selected
-            // yet, the first enabled row takes the selection.
-            if (enabled && EventSystem.current && (lastButton == s || !EventSystem.current.currentSelectedGameObject)) EventSystem.current.SetSelectedGameObject(button);
+            // Reselects the row whose name (its id, or else its title) matches the remembered
+            // name. If nothing is selected yet, the first enabled row takes the selection.
+            if (enabled && EventSystem.current && (lastButton == (id ?? s) || !EventSystem.current.currentSelectedGameObject)) EventSystem.current.SetSelectedGameObject(button);
             y += height + 6;
             return button;
         }

@@ -83,6 +83,11 @@ public class AdminTests : PluginTest
         Click("HEAL");
         Assert.Equal("PLAYER IS ALREADY DEAD", Session.Current.Status);
         Click("BACK");
+        Assert.Equal("REVIVE ALL", EventSystem.current.currentSelectedGameObject.name);
+        EventSystem.current.SetSelectedGameObject(Row("Player 2").gameObject);
+        health.health = 10;
+        Engine.Run(.5f);
+        Assert.Equal("Player 2", EventSystem.current.currentSelectedGameObject.name);
         Click("BACK");
         Click("BACK TO PAUSE MENU");
         Assert.Equal(new[] { "Customize", "Options", "ADMIN" }, Rows());
