@@ -261,9 +261,9 @@ namespace Dorvoto.MultiplayerPlus {
             // The signature is stored on every draw, so Update does not redraw again straight
             // after a manual redraw.
             lastSignature = Signature();
-            var current2 = Selected();
+            var selected = Selected();
             string title = page == Page.Home ? "R.E.P.O. ADMIN MENU"
-                : page == Page.Detail && current2 != null ? "ADMIN - " + current2.NickName
+                : page == Page.Detail && selected != null ? "ADMIN - " + selected.NickName
                 : page == Page.Cosmetics ? "GIVE COSMETICS"
                 : page == Page.Gift ? "GIVE COSMETIC TOKENS"
                 : page == Page.Status ? "PLAYERS STATUS"

@@ -65,12 +65,12 @@ namespace Dorvoto.MultiplayerPlus
 
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
         {
-            MethodInfo test = AccessTools.Method(typeof(ValuableDirector), nameof(ValuableDirector.CosmeticWorldObjectLevelLoopsClampedGet));
+            MethodInfo loopCount = AccessTools.Method(typeof(ValuableDirector), nameof(ValuableDirector.CosmeticWorldObjectLevelLoopsClampedGet));
             MethodInfo limit = AccessTools.Method(typeof(BoxExtraction), nameof(ExtractionLimit));
             bool found = false;
             foreach(CodeInstruction i in code)
             {
-                if(i.Calls(test))
+                if(i.Calls(loopCount))
                 {
                     found = true;
                     yield return i;

@@ -181,12 +181,12 @@ namespace Dorvoto.MultiplayerPlus
             {"UpgradePlayerThrowStrength","playerUpgradeThrow"},
             {"UpgradePlayerGrabRange","playerUpgradeRange"}
         };
-        static readonly Dictionary<MethodInfo,FieldInfo> Types=Fields.ToDictionary(
+        static readonly Dictionary<MethodInfo,FieldInfo> StatFields=Fields.ToDictionary(
             e=>AccessTools.Method(typeof(PunManager),e.Key,new[]{typeof(string),typeof(int)}),
             e=>AccessTools.Field(typeof(StatsManager),e.Value));
         static bool distributing;
         internal static bool UsingItem;
-        static IEnumerable<MethodBase> TargetMethods(){return Types.Keys.Cast<MethodBase>();}
+        static IEnumerable<MethodBase> TargetMethods(){return StatFields.Keys.Cast<MethodBase>();}
         /// <summary>
         /// Only upgrades applied while an upgrade item is in use are shared, so the catch-up calls
         /// at level start never fan out again.
@@ -202,7 +202,7 @@ namespace Dorvoto.MultiplayerPlus
             {
                 IEnumerable<string> team=SemiFunc.PlayerGetList().Where(avatar=>avatar)
                     .Select(SemiFunc.PlayerGetSteamID);
-                string field=Types[(MethodInfo)__originalMethod].Name;
+                string field=StatFields[(MethodInfo)__originalMethod].Name;
                 foreach(string id in Recipients(__0,team))
                 {
                     __originalMethod.Invoke(__instance,new object[]{id,__1});
@@ -229,7 +229,7 @@ namespace Dorvoto.MultiplayerPlus
             string id=SemiFunc.PlayerGetSteamID(avatar);
             if(string.IsNullOrEmpty(id) || !StatsManager.instance || !PunManager.instance)return false;
             bool changed=false;
-            foreach(KeyValuePair<MethodInfo,FieldInfo> entry in Types)
+            foreach(KeyValuePair<MethodInfo,FieldInfo> entry in StatFields)
             {
                 Dictionary<string,int> values=(Dictionary<string,int>)entry.Value.GetValue(StatsManager.instance);
                 if(values==null)continue;

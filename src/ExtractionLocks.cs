@@ -47,16 +47,16 @@ namespace Dorvoto.MultiplayerPlus
             nextCheck = Time.unscaledTime + 1f;
             if (!LevelGenerator.Instance || !LevelGenerator.Instance.Generated || !SemiFunc.RunIsLevel()) return;
 
-            int fixedCount = (int)Done.GetValue(__instance);
+            int completed = (int)Done.GetValue(__instance);
             // With no points completed there is nothing to release, and with all completed nothing
             // is left to unlock.
-            if (fixedCount <= 0 || fixedCount >= ((int)Total.GetValue(__instance))) return;
+            if (completed <= 0 || completed >= (int)Total.GetValue(__instance)) return;
             if (!NeedsUnlock(__instance)) return;
 
             // Cleared before unlocking, so the round no longer counts a point as active.
             Active.SetValue(__instance, false);
             __instance.ExtractionPointsUnlock();
-            Plugin.Log.LogInfo("Released stale extraction lock after " + fixedCount + " completed.");
+            Plugin.Log.LogInfo("Released stale extraction lock after " + completed + " completed.");
         }
 
         /// <summary>

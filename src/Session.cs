@@ -139,9 +139,9 @@ public sealed class Session : MonoBehaviourPunCallbacks, IOnEventCallback {
         var dict = new Dictionary<string, string>();
         // The setting holds "id:base64name" entries separated by commas. Entries without exactly
         // one colon are skipped, so an empty setting yields no bans.
-        foreach (var i in Plugin.BanData.Value.Split(',')) {
-            var j = i.Split(':');
-            if (j.Length == 2) try { dict[j[0]] = Encoding.UTF8.GetString(Convert.FromBase64String(j[1])); } catch (FormatException) { dict[j[0]] = "Unknown"; }
+        foreach (var entry in Plugin.BanData.Value.Split(',')) {
+            var parts = entry.Split(':');
+            if (parts.Length == 2) try { dict[parts[0]] = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])); } catch (FormatException) { dict[parts[0]] = "Unknown"; }
         }
         return dict;
     }
