@@ -294,8 +294,7 @@ namespace Dorvoto.MultiplayerPlus {
                 if (page == Page.Players) {
                     Row("REVIVE ALL", () => All(true)); Row("HEAL ALL", () => All(false));
                 }
-                foreach (var listed in PhotonNetwork.PlayerList.OrderBy(p => p.ActorNumber)) {
-                    var p = listed;
+                foreach (var p in PhotonNetwork.PlayerList.OrderBy(p => p.ActorNumber)) {
                     string account = string.IsNullOrEmpty(p.NickName) ? "Player " + p.ActorNumber : p.NickName;
                     if (page == Page.Cosmetics && !Session.SupportsSingle(p)) account += "   [GIFTS UNAVAILABLE]";
                     var item = Row(account, () => { target = p.ActorNumber; targetId = p.UserId; Go(page == Page.Cosmetics ? Page.Gift : Page.Detail); }, true, "Player " + p.ActorNumber);

@@ -224,7 +224,7 @@ namespace Dorvoto.MultiplayerPlus
             // Only "count/max" text with a maximum of 10 is coloured. For example, "7/10" gets an
             // orange 7 and "7/8" passes through unchanged.
             if(slots.Length == 2 && int.TryParse(slots[0], out int count)
-                && int.TryParse(slots[1], out int max) && max == 10)
+                && int.TryParse(slots[1], out int max) && max == Plugin.Limit)
             {
                 label.richText = true; label.text = Format(count, max);
             }

@@ -186,7 +186,7 @@ namespace Dorvoto.MultiplayerPlus
             e=>AccessTools.Field(typeof(StatsManager),e.Value));
         static bool distributing;
         internal static bool UsingItem;
-        static IEnumerable<MethodBase> TargetMethods(){return StatFields.Keys.Cast<MethodBase>();}
+        static IEnumerable<MethodBase> TargetMethods(){return StatFields.Keys;}
         /// <summary>
         /// Only upgrades applied while an upgrade item is in use are shared, so the catch-up calls
         /// at level start never fan out again.

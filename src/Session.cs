@@ -37,11 +37,10 @@ public sealed class Session : MonoBehaviourPunCallbacks, IOnEventCallback {
 
     public override void OnJoinedRoom() {
         Reset();
-        var local = PhotonNetwork.LocalPlayer;
         var values = new ExitGames.Client.Photon.Hashtable();
         values.Add(Key, true);
         values.Add(SingleTokenKey, true);
-        local.SetCustomProperties(values);
+        PhotonNetwork.LocalPlayer.SetCustomProperties(values);
     }
     public override void OnLeftRoom() { Reset(); }
     /// <summary>
